@@ -39,6 +39,8 @@ namespace Ixrodor.Providers.Twitter
 
             var coll = HttpUtility.ParseQueryString(this.desc.WebEntityUrl.Query);
             this.track = coll["track"];
+            if (String.IsNullOrEmpty(this.desc.WebEntityUrl.Query))
+                this.track = "#" + this.desc.Name.Replace("-", ",#");
             this.follow = coll["follow"];
             this.locations = coll["locations"];
 
@@ -78,7 +80,7 @@ namespace Ixrodor.Providers.Twitter
                                 Time = Chronos.UtcNow,
                                 Text = "<status><created_at>" + Chronos.Now.ToString("ddd MMM dd HH:mm:ss zz00 yyyy", DateTimeFormatInfo.InvariantInfo) +
                                     "</created_at>\r\n<id>99999999999</id><text>" +
-                                    "USERNAME and/or PASSWORD are not set!!</text>\r\n<user><name>Ixrodor</name><screen_name>Ixrodor</screen_name></user></status>",
+                                    "USERNAME and/or PASSWORD are not set!!</text>\r\n<user><name>Ixrodor</name><screen_name>Ixrodor</screen_name><lang>ja</lang></user></status>",
                             }
                         );
                         Thread.Sleep(1000);
