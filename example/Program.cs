@@ -48,6 +48,11 @@ namespace Example
                             Console.WriteLine(requestInfo.RequestUrl);
                             break;
                         case "pin":
+                            if (String.IsNullOrEmpty(requestInfo.RequestToken))
+                            {
+                                Console.WriteLine("no request token: use authorize first");
+                                break;
+                            }
                             TwitterService.AccessInfo = TwitterService.CreateConsumer().GetAccessToken(requestInfo, arg);
                             Console.WriteLine("authorized");
                             break;
