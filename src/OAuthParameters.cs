@@ -82,9 +82,7 @@ namespace Ixrodor.Providers.Twitter
         /// <returns>Base64形式の署名文字列。</returns>
         public string GetSignature(string consumerSecret, string tokenSecret, string httpMethod, string url)
         {
-            var sorted = this.parameters
-                .Select(p => OAuthUtil.UrlEncode(p.Key) + "=" + OAuthUtil.UrlEncode(p.Value))
-                .OrderBy(s => s, StringComparer.Ordinal);
+            var sorted = this.EncodePairs().OrderBy(s => s, StringComparer.Ordinal);
             var baseString = httpMethod.ToUpperInvariant() + "&" + OAuthUtil.UrlEncode(url) + "&" + OAuthUtil.UrlEncode(String.Join("&", sorted));
             var key = OAuthUtil.UrlEncode(consumerSecret) + "&" + OAuthUtil.UrlEncode(tokenSecret ?? String.Empty);
             using (var hmac = new HMACSHA1(Encoding.ASCII.GetBytes(key)))
@@ -99,7 +97,12 @@ namespace Ixrodor.Providers.Twitter
         /// <returns>「キー=値」を「&amp;」で連結した文字列。</returns>
         public string ToUrlEncodedString()
         {
-            return String.Join("&", this.parameters.Select(p => OAuthUtil.UrlEncode(p.Key) + "=" + OAuthUtil.UrlEncode(p.Value)));
+            return String.Join("&", this.EncodePairs());
+        }
+
+        private IEnumerable<string> EncodePairs()
+        {
+            return this.parameters.Select(p => OAuthUtil.UrlEncode(p.Key) + "=" + OAuthUtil.UrlEncode(p.Value));
         }
     }
 }
