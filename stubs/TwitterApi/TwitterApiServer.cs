@@ -149,15 +149,16 @@ namespace TwitterApi
                         await Reply(ctx, 403, "text/plain", "Status is missing.");
                         return;
                     }
-                    Status status;
+                    string statusXml;
                     lock (this.sync)
                     {
-                        status = new Status { Id = this.statuses.Count + 1, CreatedAt = DateTime.UtcNow, Text = text, User = token.User };
+                        var status = new Status { Id = this.statuses.Count + 1, CreatedAt = DateTime.UtcNow, Text = text, User = token.User };
                         this.statuses.Add(status);
+                        statusXml = ToXml(status);
                         foreach (var listener in this.listeners.Where(l => l.Matches(status)))
-                            listener.Channel.Writer.TryWrite(ToXml(status));
+                            listener.Channel.Writer.TryWrite(statusXml);
                     }
-                    await Reply(ctx, 200, "application/xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + ToXml(status));
+                    await Reply(ctx, 200, "application/xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + statusXml);
                     return;
 
                 case "GET twitter.com/statuses/home_timeline.xml":
